@@ -238,11 +238,12 @@ internal static class SchemaChangeDependencyResolver
 
             // The operation is appended to the shared list, so the check above sees it for later
             // edges and Resolve removes its edge from the active set. It is marked ReviewRequired
-            // and for drop-time removal, and it names the parent table.
+            // and as a dependency operation, and it names the parent table.
             operations.Add(new SchemaChangeOperation(
                 SchemaChangeKind.DropForeignKey,
                 SchemaChangeRisk.ReviewRequired,
                 childTable.Name,
+                columnName: null,
                 targetTable: childTable,
                 description:
                     $"Fremdschlüssel " +
@@ -253,8 +254,8 @@ internal static class SchemaChangeDependencyResolver
                     "entfernen.",
                 foreignKeyName: dependencyEdge.ForeignKey.Name,
                 targetForeignKey: dependencyEdge.ForeignKey,
-                requiresDropTimeForeignKeyRemoval: true,
-                parentTableName: dependencyEdge.ParentOperation.TableName));
+                isDependencyOperation: true,
+                dependencyTargetTableName: dependencyEdge.ParentOperation.TableName));
             addedOperations++;
         }
 

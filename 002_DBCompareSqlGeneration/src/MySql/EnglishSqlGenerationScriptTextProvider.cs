@@ -68,7 +68,7 @@ public sealed class EnglishSqlGenerationScriptTextProvider : ISqlGenerationScrip
         {
             SchemaChangeRisk.NonDestructive =>
                 "Risk: non-destructive",
-            SchemaChangeRisk.RequiresReview =>
+            SchemaChangeRisk.ReviewRequired =>
                 "Risk: review required",
             SchemaChangeRisk.Destructive =>
                 "Risk: destructive – possible data loss",
@@ -114,7 +114,7 @@ public sealed class EnglishSqlGenerationScriptTextProvider : ISqlGenerationScrip
             SchemaChangeKind.DropIndex =>
                 $"Drop index “{operation.IndexName}” from table " +
                 $"“{operation.TableName}”.",
-            SchemaChangeKind.AlterIndex =>
+            SchemaChangeKind.RecreateIndex =>
                 $"Recreate index “{operation.IndexName}” on table " +
                 $"“{operation.TableName}”.",
             SchemaChangeKind.AlterTableOptions =>

@@ -86,7 +86,7 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
 
         // One flag per operation, set only by the AUTO_INCREMENT/primary key pairing, so that a
         // partner already folded into a combined statement is skipped when the loop reaches it.
-        // Example: for [ColumnAdded id with AUTO_INCREMENT, PrimaryKeyAdded on id], index 0
+        // Example: for [AddColumn id with AUTO_INCREMENT, AddPrimaryKey on id], index 0
         // produces the combined statement and marks both 0 and 1, so index 1 is skipped.
         var consumedOperations = new bool[operationList.Length];
 
@@ -193,90 +193,90 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
         // new SchemaChangeKind value needs an arm here.
         return operation.Kind switch
         {
-            SchemaChangeKind.TableAdded =>
+            SchemaChangeKind.CreateTable =>
                 TryGenerateCreateTable(
                     targetDatabaseName,
                     operation,
                     out statement,
                     out issue),
 
-            SchemaChangeKind.TableRemoved =>
+            SchemaChangeKind.DropTable =>
                 (statement = GenerateDropTable(
                     targetDatabaseName,
                     operation)) is not null,
 
-            SchemaChangeKind.ColumnAdded =>
+            SchemaChangeKind.AddColumn =>
                 TryGenerateAddColumn(
                     targetDatabaseName,
                     operation,
                     out statement,
                     out issue),
 
-            SchemaChangeKind.ColumnRemoved =>
+            SchemaChangeKind.DropColumn =>
                 (statement = GenerateDropColumn(
                     targetDatabaseName,
                     operation)) is not null,
 
-            SchemaChangeKind.ColumnChanged =>
+            SchemaChangeKind.AlterColumn =>
                 TryGenerateAlterColumn(
                     targetDatabaseName,
                     operation,
                     out statement,
                     out issue),
 
-            SchemaChangeKind.PrimaryKeyAdded =>
+            SchemaChangeKind.AddPrimaryKey =>
                 TryGenerateAddPrimaryKey(
                     targetDatabaseName,
                     operation,
                     out statement,
                     out issue),
 
-            SchemaChangeKind.PrimaryKeyRemoved =>
+            SchemaChangeKind.DropPrimaryKey =>
                 (statement = GenerateDropPrimaryKey(
                     targetDatabaseName,
                     operation)) is not null,
 
-            SchemaChangeKind.PrimaryKeyChanged =>
+            SchemaChangeKind.AlterPrimaryKey =>
                 TryGenerateAlterPrimaryKey(
                     targetDatabaseName,
                     operation,
                     out statement,
                     out issue),
 
-            SchemaChangeKind.IndexAdded =>
+            SchemaChangeKind.CreateIndex =>
                 TryGenerateCreateIndex(
                     targetDatabaseName,
                     operation,
                     out statement,
                     out issue),
 
-            SchemaChangeKind.IndexRemoved =>
+            SchemaChangeKind.DropIndex =>
                 (statement = GenerateDropIndex(
                     targetDatabaseName,
                     operation)) is not null,
 
-            SchemaChangeKind.IndexChanged =>
+            SchemaChangeKind.RecreateIndex =>
                 TryGenerateRecreateIndex(
                     targetDatabaseName,
                     operation,
                     out statement,
                     out issue),
 
-            SchemaChangeKind.TablePropertiesChanged =>
+            SchemaChangeKind.AlterTableOptions =>
                 TryGenerateAlterTableOptions(
                     targetDatabaseName,
                     operation,
                     out statement,
                     out issue),
 
-            SchemaChangeKind.ForeignKeyAdded =>
+            SchemaChangeKind.AddForeignKey =>
                 TryGenerateAddForeignKey(
                     targetDatabaseName,
                     operation,
                     out statement,
                     out issue),
 
-            SchemaChangeKind.ForeignKeyRemoved =>
+            SchemaChangeKind.DropForeignKey =>
                 (statement = GenerateDropForeignKey(
                     targetDatabaseName,
                     operation)) is not null,
@@ -341,14 +341,14 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
             }
         }
 
-        // Each definition is indented four spaces. clearAutoIncrement is false here, whereas every
+        // Each definition is indented four spaces. includePosition is false here, whereas every
         // ALTER path in this class passes true.
         var definitions = sourceTable.Columns
             .Select(column =>
                 "    " + _columnDefinitionBuilder.Build(
                         column,
                         sourceTable,
-                        clearAutoIncrement: false))
+                        includePosition: false))
             .ToList();
 
         // Indexes follow the columns in their declared order. The first index the builder rejects
@@ -456,7 +456,7 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
                          "Die Quellspaltendefinition fehlt.");
 
         // An added AUTO_INCREMENT column only reaches this point when the pairing step found no
-        // unconsumed matching primary key operation, because such a ColumnAdded operation is
+        // unconsumed matching primary key operation, because such a AddColumn operation is
         // always tried for pairing first. Added alone, it would lack the key MySQL requires, so it
         // is blocked, and the message asks for the key operation to be selected too.
         if (column.IsAutoIncrement)
@@ -481,7 +481,7 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
             _columnDefinitionBuilder.Build(
                 column,
                 table,
-                clearAutoIncrement: true);
+                includePosition: true);
 
         statement =
             $"ALTER TABLE {quotedTableName}" + Environment.NewLine +
@@ -542,7 +542,7 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
                                "Die Zielspaltendefinition fehlt.");
 
         // This is the same condition under which IsAutoIncrementColumnChange accepts a
-        // ColumnChanged operation, so it is reached only when pairing found no partner. If the
+        // AlterColumn operation, so it is reached only when pairing found no partner. If the
         // column already had AUTO_INCREMENT, or the current table already has an index led by it,
         // the change goes ahead.
         if (sourceColumn.IsAutoIncrement
@@ -568,7 +568,7 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
             _columnDefinitionBuilder.Build(
                 sourceColumn,
                 sourceTable,
-                clearAutoIncrement: true);
+                includePosition: true);
 
         string alterClause;
 
@@ -806,7 +806,7 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
         // PRIMARY KEY, CHANGE COLUMN and ADD with the key, joined by a comma, a line break and
         // four spaces.
         if (primaryKeyOperation.Kind
-            == SchemaChangeKind.PrimaryKeyChanged)
+            == SchemaChangeKind.AlterPrimaryKey)
         {
             clauses.Add("DROP PRIMARY KEY");
         }
@@ -987,8 +987,8 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
     private static bool IsPrimaryKeyCreationOrReplacement(
         SchemaChangeOperation operation)
     {
-        return operation.Kind == SchemaChangeKind.PrimaryKeyAdded
-               || operation.Kind == SchemaChangeKind.PrimaryKeyChanged;
+        return operation.Kind == SchemaChangeKind.AddPrimaryKey
+               || operation.Kind == SchemaChangeKind.AlterPrimaryKey;
     }
 
     /// <summary>
@@ -1005,12 +1005,12 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
             return false;
         }
 
-        if (operation.Kind == SchemaChangeKind.ColumnAdded)
+        if (operation.Kind == SchemaChangeKind.AddColumn)
         {
             return true;
         }
 
-        if (operation.Kind != SchemaChangeKind.ColumnChanged)
+        if (operation.Kind != SchemaChangeKind.AlterColumn)
         {
             return false;
         }
@@ -1046,9 +1046,9 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
         var columnDefinition = columnBuilder.Build(
             sourceColumn,
             sourceTable,
-            clearAutoIncrement: true);
+            includePosition: true);
 
-        if (operation.Kind == SchemaChangeKind.ColumnAdded)
+        if (operation.Kind == SchemaChangeKind.AddColumn)
         {
             return $"ADD COLUMN {columnDefinition}";
         }

@@ -1,8 +1,9 @@
 /*
  * Judges how risky it is to turn an existing MySQL column (the target) into the desired definition
  * (the source), or to add a new column. Each concern becomes a readable reason, and the risk is
- * Warning when at least one reason exists, otherwise Safe. Assess checks the flagged difference
- * kinds one after another and sends type changes to AssessTypeChange. That method tries
+ * ReviewRequired when at least one reason exists, otherwise NonDestructive. Assess checks the
+ * flagged difference kinds one after another and sends type changes to AssessTypeChange. That
+ * method tries
  * specialised checks in a fixed order and stops at the first one that recognises the type pair.
  * Lengths, precisions and bit counts are parsed from the text in parentheses of ColumnType, and
  * the static lookup tables below only ever read.
@@ -92,7 +93,7 @@ public sealed class MySqlColumnChangeRiskAssessor : IColumnChangeRiskAssessor
         }
 
         // Only tightening from NULL to NOT NULL warns. Relaxing NOT NULL to NULL adds no reason.
-        if (comparisonResult.Differences.Contains(ColumnDifferenceKind.IsNullable) &&
+        if (comparisonResult.Differences.Contains(ColumnDifferenceKind.Nullable) &&
             target.IsNullable && !source.IsNullable)
         {
             reasons.Add(
@@ -107,12 +108,12 @@ public sealed class MySqlColumnChangeRiskAssessor : IColumnChangeRiskAssessor
                 "Der Standardwert der Spalte wird geändert. Dies verändert das Verhalten zukünftiger INSERT-Anweisungen.");
         }
 
-        if (comparisonResult.Differences.Contains(ColumnDifferenceKind.IsDefaultValueExpression))
+        if (comparisonResult.Differences.Contains(ColumnDifferenceKind.DefaultValueExpression))
         {
             reasons.Add("Die Behandlung des Standardwerts als Literal oder SQL-Ausdruck wird geändert.");
         }
 
-        if (comparisonResult.Differences.Contains(ColumnDifferenceKind.IsAutoIncrement))
+        if (comparisonResult.Differences.Contains(ColumnDifferenceKind.AutoIncrement))
         {
             reasons.Add("Die AUTO_INCREMENT-Eigenschaft wird geändert.");
         }
@@ -134,15 +135,15 @@ public sealed class MySqlColumnChangeRiskAssessor : IColumnChangeRiskAssessor
             reasons.Add("Der automatische ON-UPDATE-Ausdruck der Spalte wird geändert.");
         }
 
-        if (comparisonResult.Differences.Contains(ColumnDifferenceKind.ColumnName))
+        if (comparisonResult.Differences.Contains(ColumnDifferenceKind.Name))
         {
             reasons.Add("Die Schreibweise des Spaltennamens wird geändert.");
         }
 
         // A difference kind not handled above adds no reason and so cannot by itself raise the
-        // risk above Safe.
+        // risk above NonDestructive.
         return new ColumnChangeRiskAssessment(
-            reasons.Count == 0 ? SchemaChangeRisk.Safe : SchemaChangeRisk.Warning,
+            reasons.Count == 0 ? SchemaChangeRisk.NonDestructive : SchemaChangeRisk.ReviewRequired,
             reasons);
     }
 
@@ -182,7 +183,7 @@ public sealed class MySqlColumnChangeRiskAssessor : IColumnChangeRiskAssessor
         }
 
         return new ColumnChangeRiskAssessment(
-            reasons.Count == 0 ? SchemaChangeRisk.Safe : SchemaChangeRisk.Warning,
+            reasons.Count == 0 ? SchemaChangeRisk.NonDestructive : SchemaChangeRisk.ReviewRequired,
             reasons);
     }
 

@@ -14,8 +14,8 @@ internal sealed record MySqlColumnMetadata(
     string DataType,
     string ColumnType,
     bool IsNullable,
-    string DefaultValue,
+    string? DefaultValue,
     string Extra,
     int OrdinalPosition,
-    string CharacterSetName,
-    string CollationName);
+    string? CharacterSetName,
+    string? CollationName);

@@ -13,9 +13,9 @@ internal sealed record MySqlIndexMetadata(
     string IndexName,
     bool IsUnique,
     int Sequence,
-    string ColumnName,
-    string Expression,
-    string Collation,
+    string? ColumnName,
+    string? Expression,
+    string? Collation,
     int? PrefixLength,
     string IndexType,
     bool IsVisible);

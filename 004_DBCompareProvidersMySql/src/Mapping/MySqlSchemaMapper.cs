@@ -18,9 +18,9 @@ namespace DBCompare.Providers.MySql.Mapping;
 internal sealed record MySqlTableMetadata(
     string SchemaName,
     string TableName,
-    string Engine,
-    string CharacterSetName,
-    string CollationName);
+    string? Engine,
+    string? CharacterSetName,
+    string? CollationName);
 
 /// <summary>
 /// Maps MySQL metadata into the provider-independent schema model.
