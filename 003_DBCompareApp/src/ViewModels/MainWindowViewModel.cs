@@ -335,7 +335,7 @@ public sealed class MainWindowViewModel : ObservableObject
             _updateDialogService.ShowUpdateCheckResult(
                 new UpdateCheckResult
                 {
-                    Status = UpdateCheckStatus.UnknownError,
+                    Status = UpdateCheckStatus.Failed,
                     DistributionChannel = DistributionChannel.Unknown
                 });
         }
@@ -1185,7 +1185,7 @@ public sealed class MainWindowViewModel : ObservableObject
 
     /// <summary>
     /// Only NonDestructive operations are selected and everything else is cleared. The dependency
-    /// sync that follows then decides the dependency operations from the RecreateTable selections
+    /// sync that follows then decides the dependency operations from the DropTable selections
     /// that result.
     /// </summary>
     private void SelectRecommendedChanges()
@@ -1608,8 +1608,8 @@ public sealed class MainWindowViewModel : ObservableObject
 
     /// <summary>
     /// A dependency operation is selected only when its own table and its dependency target table
-    /// both have a selected RecreateTable operation. Otherwise it is cleared, even if the user
-    /// ticked it directly. For example, with tables A and B both selected for recreation, a
+    /// both have a selected DropTable operation. Otherwise it is cleared, even if the user
+    /// ticked it directly. For example, with tables A and B both selected for dropping, a
     /// dependency on A targeting B is selected; with only A selected, it is cleared.
     /// </summary>
     private void SynchronizeDependencyOperationSelection()
@@ -1617,7 +1617,7 @@ public sealed class MainWindowViewModel : ObservableObject
         HashSet<string> selectedRecreateTables =
             ChangeOperations
                 .Where(operation =>
-                    operation.Kind == SchemaChangeKind.RecreateTable &&
+                    operation.Kind == SchemaChangeKind.DropTable &&
                     operation.IsSelected)
                 .Select(operation => operation.Operation.TableName)
                 .ToHashSet(StringComparer.Ordinal);

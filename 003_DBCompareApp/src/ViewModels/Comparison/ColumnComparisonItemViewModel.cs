@@ -212,10 +212,10 @@ public sealed class ColumnComparisonItemViewModel : ObservableObject
     {
         // A column present on only one side marks every row as different, even rows whose values
         // would otherwise match. For other statuses, only kinds listed in Differences are flagged.
-        // Example: status Modified with Differences [Nullable] flags only the Nullable row, and
+        // Example: status Different with Differences [Nullable] flags only the Nullable row, and
         // the other ten rows read Identical.
         bool isDifferent =
-            _result.Status is ComparisonStatus.MissingInTarget or ComparisonStatus.OnlyInTarget ||
+            _result.Status is ComparisonStatus.SourceOnly or ComparisonStatus.TargetOnly ||
             _result.Differences.Contains(differenceKind);
 
         // The row constructor rejects a blank property name or status text, so both lookups here
@@ -372,22 +372,22 @@ public sealed class ColumnComparisonItemViewModel : ObservableObject
 
     private string CreateDifferencesText()
     {
-        // Only Modified lists individual kinds. The single-sided statuses get a fixed sentence,
+        // Only Different lists individual kinds. The single-sided statuses get a fixed sentence,
         // and any other status yields an empty string.
         return _result.Status switch
         {
             ComparisonStatus.Identical =>
                 _localizationService.GetString("Comparison.Column.Differences.None"),
 
-            ComparisonStatus.MissingInTarget =>
+            ComparisonStatus.SourceOnly =>
                 _localizationService.GetString(
                     "Comparison.Column.Differences.MissingInTarget"),
 
-            ComparisonStatus.OnlyInTarget =>
+            ComparisonStatus.TargetOnly =>
                 _localizationService.GetString(
                     "Comparison.Column.Differences.OnlyInTarget"),
 
-            ComparisonStatus.Modified =>
+            ComparisonStatus.Different =>
                 string.Join(
                     ", ",
                     _result.Differences.Select(

@@ -150,22 +150,22 @@ public sealed class ForeignKeyComparisonItemViewModel :
 
     private string CreateDifferencesText()
     {
-        // Only Modified lists individual kinds; any status without an arm gives an empty string.
+        // Only Different lists individual kinds; any status without an arm gives an empty string.
         return _result.Status switch
         {
             ComparisonStatus.Identical =>
                 _localizationService.GetString(
                     "Comparison.ForeignKey.Differences.None"),
 
-            ComparisonStatus.MissingInTarget =>
+            ComparisonStatus.SourceOnly =>
                 _localizationService.GetString(
                     "Comparison.ForeignKey.Differences.MissingInTarget"),
 
-            ComparisonStatus.OnlyInTarget =>
+            ComparisonStatus.TargetOnly =>
                 _localizationService.GetString(
                     "Comparison.ForeignKey.Differences.OnlyInTarget"),
 
-            ComparisonStatus.Modified =>
+            ComparisonStatus.Different =>
                 string.Join(
                     ", ",
                     _result.Differences.Select(GetDifferenceDisplayName)),
