@@ -42,7 +42,6 @@ public sealed class AppJobTests : IAsyncLifetime
         var localization = new ResxLocalizationService();
         var dialogs = new FakeDialogs();
         var connectionFactory = new MySqlConnectionFactory();
-        using var httpClient = new HttpClient();
         _viewModel = new MainWindowViewModel(
             new MySqlConnectionTester(connectionFactory),
             new MySqlDatabaseCatalogReader(connectionFactory),
@@ -56,7 +55,7 @@ public sealed class AppJobTests : IAsyncLifetime
             localization,
             dialogs,
             dialogs,
-            new UpdateService(new FixedVersionProvider(), httpClient, new UpdateSettings()),
+            new UpdateService(new FixedVersionProvider(), new HttpClient(), new UpdateSettings()),
             dialogs,
             NullLogger<MainWindowViewModel>.Instance,
             NullLogger<DatabaseConnectionViewModel>.Instance);
