@@ -58,7 +58,7 @@ public sealed class RuleTests
     }
 
     [Fact]
-    public void Validate_BlamesTheIndexDropThatLeavesAKeyUnsupported()
+    public void Validate_BlamesTheChangeThatBreaksAnExistingKey()
     {
         var orders = Table("orders", [Column("id", "int", 1), Column("customer_id", "int", 2)],
             [PrimaryKey("id"), Index("ix_customer", false, "customer_id")],
@@ -71,6 +71,12 @@ public sealed class RuleTests
 
         Assert.Same(dropIndex, issue.Operation);
         Assert.Contains("fk_orders_customers", issue.Message);
+
+        var renameColumn = new SchemaChangeOperation(SchemaChangeKind.AlterColumn, SchemaChangeRisk.ReviewRequired,
+            "orders", "customer_ref", "d", sourceTable: orders, targetTable: orders,
+            sourceColumn: Column("customer_ref", "int", 2), targetColumn: orders.Columns[1]);
+
+        Assert.Same(renameColumn, Assert.Single(new SchemaChangeSelectionValidator().Validate(target, [renameColumn]).Issues).Operation);
     }
 
     [Theory]
@@ -107,6 +113,18 @@ public sealed class RuleTests
         var definition = new MySqlColumnDefinitionBuilder().Build(column, Table("t", [column]), includePosition: false);
 
         Assert.EndsWith(expected, definition);
+    }
+
+    [Fact]
+    public void IndexDefinition_WrapsAnExpressionUnlessItIsOneParenthesisedWhole()
+    {
+        var builder = new MySqlIndexDefinitionBuilder();
+        string? Build(string expression) => builder.TryBuild(new DatabaseIndex("ix", false, false, "BTREE", true,
+            [new DatabaseIndexColumn(1, null, expression, DatabaseIndexSortDirection.Ascending, null)]), out var definition, out _)
+            ? definition : null;
+
+        Assert.Equal("INDEX `ix` USING BTREE (((a) * (b)) ASC) VISIBLE", Build("(a) * (b)"));
+        Assert.Equal("INDEX `ix` USING BTREE ((lower(email)) ASC) VISIBLE", Build("(lower(email))"));
     }
 
     [Fact]

@@ -250,9 +250,9 @@ public sealed class SchemaChangeSelectionValidator : ISchemaChangeSelectionValid
     {
         // The table is matched ordinally and the column name case-insensitively, in line with the
         // case-insensitive column lookup in ProjectedTableState. TargetColumn's name is preferred
-        // over ColumnName.
+        // over ColumnName. An AlterColumn that renames the column removes its old name as well.
         return operations.FirstOrDefault(operation =>
-            operation.Kind == SchemaChangeKind.DropColumn
+            operation.Kind is SchemaChangeKind.DropColumn or SchemaChangeKind.AlterColumn
             && string.Equals(operation.TableName, tableName, StringComparison.Ordinal)
             && columnNames.Contains(operation.TargetColumn?.Name ?? operation.ColumnName ?? string.Empty, StringComparer.OrdinalIgnoreCase));
     }

@@ -141,8 +141,8 @@ internal sealed class MySqlColumnDefinitionBuilder
         }
 
         // Text that is already wrapped, such as (uuid()), is kept as it is; anything else, such as
-        // uuid(), becomes (uuid()).
-        if (trimmed.StartsWith('(') && trimmed.EndsWith(')'))
+        // uuid() or (a) + (b), is wrapped: (uuid()), ((a) + (b)).
+        if (MySqlIndexDefinitionBuilder.IsEnclosedInParentheses(trimmed))
         {
             return trimmed;
         }

@@ -205,15 +205,40 @@ internal sealed class MySqlIndexDefinitionBuilder
     {
         string trimmed = expression.Trim();
 
-        // lower(email) becomes (lower(email)), while text that already starts and ends with
-        // parentheses is left unchanged.
-        if (trimmed.StartsWith('(')
-            && trimmed.EndsWith(')'))
+        // lower(email) becomes (lower(email)) and (a) * (b) becomes ((a) * (b)), while text whose
+        // first parenthesis closes at its end is left unchanged.
+        if (IsEnclosedInParentheses(trimmed))
         {
             return trimmed;
         }
 
         return $"({trimmed})";
+    }
+
+    /// <summary>
+    /// Prüft, ob die öffnende Klammer am Anfang erst am Ende des Texts geschlossen wird: ja für
+    /// (a * b), nein für (a) * (b).
+    /// </summary>
+    internal static bool IsEnclosedInParentheses(string text)
+    {
+        if (!text.StartsWith('(') || !text.EndsWith(')'))
+        {
+            return false;
+        }
+
+        int depth = 0;
+
+        for (int i = 0; i < text.Length - 1; i++)
+        {
+            depth += text[i] switch { '(' => 1, ')' => -1, _ => 0 };
+
+            if (depth == 0)
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 
     private static string CreateVisibilityClause(DatabaseIndex index)

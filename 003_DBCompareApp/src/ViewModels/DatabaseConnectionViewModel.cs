@@ -368,7 +368,11 @@ public sealed class DatabaseConnectionViewModel : ObservableObject
             // OperationCanceledException from any other source falls through to the general
             // handler and shows the unexpected-error status.
             _logger.LogInformation("Connection test cancelled for {ConnectionTitle}.", _titleResourceKey);
-            SetStatus("Connection.Status.TestCancelled");
+
+            if (revisionAtStart == _connectionRevision)
+            {
+                SetStatus("Connection.Status.TestCancelled");
+            }
         }
         catch (DatabaseOperationException exception)
         {
@@ -378,8 +382,11 @@ public sealed class DatabaseConnectionViewModel : ObservableObject
                 _titleResourceKey);
 
             // Provider failures show their own message as raw text, and IsConnectionVerified keeps
-            // whatever value it had.
-            SetRawStatus(exception.Message);
+            // whatever value it had. After an edit the settings-changed status stays.
+            if (revisionAtStart == _connectionRevision)
+            {
+                SetRawStatus(exception.Message);
+            }
         }
         catch (Exception exception)
         {
@@ -388,8 +395,12 @@ public sealed class DatabaseConnectionViewModel : ObservableObject
                 "Unexpected connection test failure for {ConnectionTitle}.",
                 _titleResourceKey);
 
-            // Shows a generic localized status; the exception details go only to the log.
-            SetStatus("Connection.Status.UnexpectedError");
+            // Shows a generic localized status, unless an edit made the run stale; the exception
+            // details go only to the log.
+            if (revisionAtStart == _connectionRevision)
+            {
+                SetStatus("Connection.Status.UnexpectedError");
+            }
         }
     }
 
