@@ -14,11 +14,11 @@ public sealed class LocalizationKeyTests
     [InlineData(".fr")]
     public void EveryUsedKey_StandsInTheStringSet(string culture)
     {
-        var appFolder = Path.Combine(FindRepositoryRoot(), "003_DBCompareApp", "src");
-        var usedKeys = Directory.EnumerateFiles(appFolder, "*.cs", SearchOption.AllDirectories)
+        var appFolder = Path.Combine(FindRepositoryRoot(), "src", "DBCompare.App");
+        var usedKeys = SourceFiles(appFolder, "*.cs")
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), "\"([A-Z][A-Za-z]+(?:\\.[A-Za-z0-9]+)+)\"")
                 .Select(match => match.Groups[1].Value))
-            .Concat(Directory.EnumerateFiles(appFolder, "*.xaml", SearchOption.AllDirectories)
+            .Concat(SourceFiles(appFolder, "*.xaml")
                 .SelectMany(file => Regex.Matches(File.ReadAllText(file), "Localization\\.([A-Za-z0-9.]+)")
                     .Select(match => match.Groups[1].Value)))
             .Where(key => !key.StartsWith("DBCompare.", StringComparison.Ordinal) && !IsThemeBrush(key))
@@ -30,6 +30,11 @@ public sealed class LocalizationKeyTests
         Assert.Empty(usedKeys.Where(key => !strings.ContainsKey(key)).Order());
         Assert.Equal(ResxLocalizationService.Load(string.Empty).Keys.Order(), strings.Keys.Order());
     }
+
+    // The build's bin and obj folders beside the sources hold generated code, not the App's own.
+    private static IEnumerable<string> SourceFiles(string folder, string pattern) =>
+        Directory.EnumerateFiles(folder, pattern, SearchOption.AllDirectories)
+            .Where(file => Path.GetRelativePath(folder, file).Split(Path.DirectorySeparatorChar)[0] is not ("bin" or "obj"));
 
     private static bool IsThemeBrush(string key) =>
         key.StartsWith("Theme.", StringComparison.Ordinal) && key is not ("Theme.System" or "Theme.Light" or "Theme.Dark");
