@@ -1614,7 +1614,7 @@ public sealed class MainWindowViewModel : ObservableObject
     /// </summary>
     private void SynchronizeDependencyOperationSelection()
     {
-        HashSet<string> selectedRecreateTables =
+        HashSet<string> selectedDropTables =
             ChangeOperations
                 .Where(operation =>
                     operation.Kind == SchemaChangeKind.DropTable &&
@@ -1632,14 +1632,14 @@ public sealed class MainWindowViewModel : ObservableObject
                 SchemaChangeOperationItemViewModel operation
                 in ChangeOperations.Where(item => item.IsDependencyOperation))
             {
-                string? recreateTableName =
+                string? dependencyTargetTableName =
                     operation.Operation.DependencyTargetTableName;
 
                 bool shouldBeSelected =
-                    selectedRecreateTables.Contains(
+                    selectedDropTables.Contains(
                         operation.Operation.TableName) &&
-                    recreateTableName is not null &&
-                    selectedRecreateTables.Contains(recreateTableName);
+                    dependencyTargetTableName is not null &&
+                    selectedDropTables.Contains(dependencyTargetTableName);
 
                 operation.IsSelected = shouldBeSelected;
             }
