@@ -101,27 +101,19 @@ public sealed class MySqlSchemaChangeSqlGenerator : ISchemaChangeSqlGenerator
 
             var operation = operationList[operationIndex];
 
-            bool statementGenerated;
-
-            SchemaChangeOperation statementOperation;
-
-            string? statement;
-
-            SqlGenerationIssue? issue;
-
             // Pairing is tried first for every operation. It returns true both when it built a
             // combined statement and when it found a pair but could not build the key. In either
             // case the single-operation fallback below is skipped, so the pair is reported only
             // once.
-            statementGenerated =
+            var statementGenerated =
                 TryGenerateAutoIncrementPrimaryKeyStatement(
                     targetDatabaseName,
                     operationList,
                     consumedOperations,
                     operationIndex,
-                    out statementOperation,
-                    out statement,
-                    out issue);
+                    out var statementOperation,
+                    out var statement,
+                    out var issue);
 
             if (!statementGenerated)
             {
